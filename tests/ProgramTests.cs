@@ -10,7 +10,6 @@ namespace DiskFerretTests
     /// Runs the programs as a user does, under Mono, with the settings shipped beside them: the
     /// test command starts the mail server (Maildir in MAILDIR) and the licence stand-in.
     /// </summary>
-    [Collection("Settings")]
     public class ProgramTests
     {
         public static string Run(string exe, string args, out int exitCode)
@@ -32,13 +31,13 @@ namespace DiskFerretTests
         }
 
         /// <summary>
-        /// The text of the one mail in the Maildir whose subject is this.
+        /// The mails in the Maildir that hold this text.
         /// </summary>
-        public static string[] MailsWithSubject(string subject)
+        public static string[] Mails(string text)
         {
             return Directory.GetFiles(Path.Combine(Environment.GetEnvironmentVariable("MAILDIR"), "new"))
                 .Select(File.ReadAllText)
-                .Where(mail => mail.Contains("Subject: " + subject))
+                .Where(mail => mail.Contains(text))
                 .ToArray();
         }
 
@@ -50,7 +49,7 @@ namespace DiskFerretTests
 
             Assert.Equal(0, exitCode);
             Assert.Contains("Test email successfully sent.", output);
-            string mail = Assert.Single(MailsWithSubject(subject));
+            string mail = Assert.Single(Mails("Subject: " + subject));
             Assert.Contains("To: admin@localhost", mail);
             Assert.EndsWith("Body", mail.TrimEnd());
         }

@@ -74,10 +74,10 @@ namespace DiskFerretCore
                     // about all of the hosts on your network that we are not monitoring.
                     if (nodeMonitors != null)
                     {
-                        XmlNodeList listHostsToMonitor = nodeMonitors.ChildNodes;
-                        // Every child of DriveMonitors is treated as a host element. Each needs
-                        // Name, Domain, User and Pwd children, or the null access is caught by the
-                        // outer handler and the rest of the pass is skipped.
+                        XmlNodeList listHostsToMonitor = nodeMonitors.SelectNodes("Host");
+                        // Only the Host children of DriveMonitors are hosts; Interval is not. Each
+                        // needs Name, Domain, User and Pwd children, or the null access is caught
+                        // by the outer handler and the rest of the pass is skipped.
                         foreach (XmlNode hostToMonitor in listHostsToMonitor)
                         {
                             Log.Debug("Monitoring drives on host " + hostToMonitor["Name"].InnerText);

@@ -1,0 +1,108 @@
+using System;
+using System.IO;
+using System.Xml;
+using DiskFerretCore;
+using Xunit;
+
+namespace DiskFerretTests
+{
+    /// <summary>
+    /// The monitoring job through Deamon, with the settings loaded into App.cfg.doc, this
+    /// machine's drives answered by the WMI stand-in, and mail to the test command's aiosmtpd.
+    /// </summary>
+    [Collection("Settings")]
+    public class MonitorTests
+    {
+        public static string Drive(string name, int threshold, int thresholdType, string email, string extra = "")
+        {
+            return "<Drive><Name>" + name + "</Name><Threshold>" + threshold + "</Threshold><ThresholdType>" + thresholdType
+                + "</ThresholdType><AlertUnits>1</AlertUnits><AlertUnitType>0</AlertUnitType>"
+                + "<ScanOnAlert>0</ScanOnAlert><ScanFilePath>/tmp/scan</ScanFilePath><Email>" + email + "</Email>" + extra + "</Drive>";
+        }
+
+        public static string Host(string name, string drives)
+        {
+            return "<Host><Name>" + name + "</Name><Domain></Domain><User></User><Pwd></Pwd>" + drives + "</Host>";
+        }
+
+        /// <summary>
+        /// Loads settings with these hosts (Interval first), runs Deamon until it logs the line
+        /// `until`, stops it and returns what it logged.
+        /// </summary>
+        public static string Monitor(string hosts, string until)
+        {
+            App.cfg.doc.LoadXml("<Settings><DriveMonitors><Interval>100</Interval>" + hosts + "</DriveMonitors>"
+                + "<Email><SmtpServer>127.0.0.1</SmtpServer><SmtpPort>8025</SmtpPort><From>diskferret@localhost</From></Email></Settings>");
+            StringWriter log = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(TextWriter.Synchronized(log));
+            Deamon deamon = new Deamon();
+            try
+            {
+                for (int i = 0; i < 200 && !log.ToString().Contains(until + Environment.NewLine); i++)
+                    System.Threading.Thread.Sleep(100);
+            }
+            finally
+            {
+                deamon.Stop();
+                Console.SetOut(console);
+            }
+            Assert.Contains(until + Environment.NewLine, log.ToString());
+            return log.ToString();
+        }
+
+        static XmlNode Disk(int host, int drive)
+        {
+            return App.cfg.doc.SelectNodes("//Host")[host].SelectNodes("Drive")[drive];
+        }
+
+        [Fact]
+        public void LowDriveIsStampedAndMailed()
+        {
+            string to = Guid.NewGuid() + "@localhost";
+            string log = Monitor(Host("localhost", Drive("/", 101, DeamonMonitor.TYPE_PERCENT, to)), "Not time to monitor /");
+
+            Assert.DoesNotContain("Exception", log);
+            long stamped = Convert.ToInt64(Disk(0, 0)["LastMonitored"].InnerText);
+            Assert.InRange(DateUtils.ToJavaTime(DateTime.Now) - stamped, 0, 60000);
+            string mail = Assert.Single(ProgramTests.Mails("To: " + to));
+            Assert.Contains("Subject: Drive / on localhost is low on disk space!", mail);
+        }
+
+        [Fact]
+        public void DriveThatIsNotLowIsStampedAndNotMailedAndTypeNoneIsNeverChecked()
+        {
+            string to = Guid.NewGuid() + "@localhost";
+            Monitor(Host("localhost", Drive("/", 0, DeamonMonitor.TYPE_PERCENT, to) + Drive("/", 101, DeamonMonitor.TYPE_NONE, to)),
+                    "Not time to monitor /");
+
+            Assert.NotNull(Disk(0, 0)["LastMonitored"]);
+            Assert.Null(Disk(0, 1)["LastMonitored"]);
+            Assert.Empty(ProgramTests.Mails("To: " + to));
+        }
+
+        [Fact]
+        public void DriveMonitoredWithinItsAlertUnitsIsNotCheckedAgain()
+        {
+            string to = Guid.NewGuid() + "@localhost";
+            string then = Convert.ToString(DateUtils.ToJavaTime(DateTime.Now));
+            Monitor(Host("localhost", Drive("/", 101, DeamonMonitor.TYPE_PERCENT, to, "<LastMonitored>" + then + "</LastMonitored>")),
+                    "Not time to monitor /");
+
+            Assert.Equal(then, Disk(0, 0)["LastMonitored"].InnerText);
+            Assert.Empty(ProgramTests.Mails("To: " + to));
+        }
+
+        [Fact]
+        public void UnreachableHostIsLoggedAndTheNextHostIsStillChecked()
+        {
+            string to = Guid.NewGuid() + "@localhost";
+            string log = Monitor(Host("unreachable.invalid", Drive("/", 0, DeamonMonitor.TYPE_PERCENT, to))
+                                 + Host("localhost", Drive("/", 0, DeamonMonitor.TYPE_PERCENT, to)), "Not time to monitor /");
+
+            Assert.Contains("The RPC server is unavailable", log);
+            Assert.Null(Disk(0, 0)["LastMonitored"]);
+            Assert.NotNull(Disk(1, 0)["LastMonitored"]);
+        }
+    }
+}
