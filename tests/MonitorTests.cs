@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Xml;
 using DiskFerretCore;
 using Xunit;
@@ -13,16 +14,16 @@ namespace DiskFerretTests
     [Collection("Settings")]
     public class MonitorTests
     {
-        public static string Drive(string name, int threshold, int thresholdType, string email, string extra = "")
+        public static string Drive(string name, int threshold, int thresholdType, string email, string extra = "", int scanOnAlert = 0)
         {
             return "<Drive><Name>" + name + "</Name><Threshold>" + threshold + "</Threshold><ThresholdType>" + thresholdType
                 + "</ThresholdType><AlertUnits>1</AlertUnits><AlertUnitType>0</AlertUnitType>"
-                + "<ScanOnAlert>0</ScanOnAlert><ScanFilePath>/tmp/scan</ScanFilePath><Email>" + email + "</Email>" + extra + "</Drive>";
+                + "<ScanOnAlert>" + scanOnAlert + "</ScanOnAlert><ScanFilePath>/tmp/scan</ScanFilePath><Email>" + email + "</Email>" + extra + "</Drive>";
         }
 
-        public static string Host(string name, string drives)
+        public static string Host(string name, string drives, string domain = "", string user = "", string pwd = "")
         {
-            return "<Host><Name>" + name + "</Name><Domain></Domain><User></User><Pwd></Pwd>" + drives + "</Host>";
+            return "<Host><Name>" + name + "</Name><Domain>" + domain + "</Domain><User>" + user + "</User><Pwd>" + pwd + "</Pwd>" + drives + "</Host>";
         }
 
         /// <summary>
@@ -103,6 +104,40 @@ namespace DiskFerretTests
             Assert.Contains("The RPC server is unavailable", log);
             Assert.Null(Disk(0, 0)["LastMonitored"]);
             Assert.NotNull(Disk(1, 0)["LastMonitored"]);
+        }
+
+        [Fact]
+        public void LowDriveWithScanOnAlertQueuesAScanInTheSavedSettings()
+        {
+            string to = Guid.NewGuid() + "@localhost";
+            string pwd = new TripleDES().Encrypt("s3cret");
+            string settings = Path.Combine(Path.GetDirectoryName(typeof(Config).Assembly.Location), "Settings.xml");
+            string shipped = File.ReadAllText(settings);
+            try
+            {
+                Monitor(Host("localhost", Drive("/", 101, DeamonMonitor.TYPE_PERCENT, to, "", 0), "DOM", "admin", pwd), "Not time to monitor /");
+                Assert.Null(App.cfg.doc.SelectSingleNode("//Schedule"));
+
+                Monitor(Host("localhost", Drive("/", 101, DeamonMonitor.TYPE_PERCENT, to, "", 1), "DOM", "admin", pwd), "Not time to monitor /");
+                XmlDocument saved = new XmlDocument();
+                saved.Load(settings);
+                XmlNode schedule = Assert.Single(saved.SelectNodes("/Settings/Schedules/Schedule").Cast<XmlNode>());
+                Assert.Equal(@"\\localhost\/", schedule["name"].InnerText);
+                Assert.Equal(@"\\localhost\/$", schedule["paths"].InnerText);
+                Assert.Equal("/tmp/scan", schedule["scanFilePath"].InnerText);
+                Assert.Equal("0", schedule["frequency"].InnerText);
+                Assert.Equal("1", schedule["status"].InnerText);
+                Assert.Equal("true", schedule["email"].InnerText);
+                Assert.Equal(to, schedule["emailAddress"].InnerText);
+                Assert.Equal("false", schedule["fServiceCredentials"].InnerText);
+                Assert.Equal("DOM", schedule["domain"].InnerText);
+                Assert.Equal("admin", schedule["user"].InnerText);
+                Assert.Equal("s3cret", new TripleDES().Decrypt(schedule["pwd"].InnerText));
+            }
+            finally
+            {
+                File.WriteAllText(settings, shipped);
+            }
         }
     }
 }

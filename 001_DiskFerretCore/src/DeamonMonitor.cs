@@ -246,6 +246,7 @@ namespace DiskFerretCore
                                                             sched.user = user;
                                                             sched.pwd = pwd;
                                                         }
+                                                        cfg.AddSchedule(sched);
                                                         // The settings are written only when a scan has been
                                                         // queued. LastMonitored changes made on other paths
                                                         // stay in memory until a save.
