@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace DiskFerretTests
@@ -23,10 +24,13 @@ namespace DiskFerretTests
             };
             using (Process process = Process.Start(info))
             {
-                string output = process.StandardOutput.ReadToEnd();
-                Assert.True(process.WaitForExit(30000), exe + " did not end by itself");
+                Task<string> output = process.StandardOutput.ReadToEndAsync();
+                bool ended = process.WaitForExit(30000);
+                if (!ended)
+                    process.Kill();
+                Assert.True(ended, exe + " did not end by itself");
                 exitCode = process.ExitCode;
-                return output;
+                return output.Result;
             }
         }
 
