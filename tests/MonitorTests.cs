@@ -30,9 +30,9 @@ namespace DiskFerretTests
         /// Loads settings with these hosts (Interval first), runs Deamon until it logs the line
         /// `until`, stops it and returns what it logged.
         /// </summary>
-        public static string Monitor(string hosts, string until)
+        public static string Monitor(string hosts, string until, int interval = 100)
         {
-            App.cfg.doc.LoadXml("<Settings><DriveMonitors><Interval>100</Interval>" + hosts + "</DriveMonitors>"
+            App.cfg.doc.LoadXml("<Settings><DriveMonitors><Interval>" + interval + "</Interval>" + hosts + "</DriveMonitors>"
                 + "<Email><SmtpServer>127.0.0.1</SmtpServer><SmtpPort>8025</SmtpPort><From>diskferret@localhost</From></Email></Settings>");
             StringWriter log = new StringWriter();
             TextWriter console = Console.Out;
@@ -92,6 +92,16 @@ namespace DiskFerretTests
 
             Assert.Equal(then, Disk(0, 0)["LastMonitored"].InnerText);
             Assert.Empty(ProgramTests.Mails("To: " + to));
+        }
+
+        [Fact]
+        public void StopWakesTheWorkerFromAPauseLongerThanItWaits()
+        {
+            string log = Monitor(Host("localhost", Drive("/", 0, DeamonMonitor.TYPE_PERCENT, "nobody@localhost")), "Monitoring /", 60000);
+            // Stop interrupts the pause after about 30 seconds; an uncaught interrupt would end
+            // the whole process here.
+            System.Threading.Thread.Sleep(500);
+            Assert.DoesNotContain("Exception", log);
         }
 
         [Fact]

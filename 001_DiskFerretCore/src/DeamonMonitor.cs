@@ -272,8 +272,14 @@ namespace DiskFerretCore
                 }
 
                 // This sleep also runs after an exception, so a settings error does not make the
-                // loop spin.
-                Thread.Sleep(interval);
+                // loop spin. Stop interrupts a sleep that outlasts its wait; the loop then ends.
+                try
+                {
+                    Thread.Sleep(interval);
+                }
+                catch (ThreadInterruptedException)
+                {
+                }
             }
         }
 
