@@ -116,11 +116,11 @@ namespace DiskFerretCore
                                     ObjectQuery query = new ObjectQuery("SELECT Size, FreeSpace, Name, FileSystem FROM Win32_LogicalDisk");
                                     ManagementScope scope = new ManagementScope("\\\\" + hostName + "\\root\\cimv2", options);
 
-                                    ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
+                                    using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query))
                                     // A single query returns all logical disks on the host. Every
                                     // configured drive is then matched against that result by
                                     // name.
-                                    ManagementObjectCollection queryCollection = searcher.Get();
+                                    using (ManagementObjectCollection queryCollection = searcher.Get())
                                     foreach (XmlNode diskNode in listDisks)
                                     {
                                         if (fRun_ == false)

@@ -27,7 +27,7 @@ namespace System.Management
         public string Path { get; }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         readonly ManagementScope scope_;
         readonly ObjectQuery query_;
@@ -45,15 +45,20 @@ namespace System.Management
                 throw new NotSupportedException("Only Win32_LogicalDisk is answered: " + query_.QueryString);
             return new ManagementObjectCollection(DriveInfo.GetDrives().Select(d => new ManagementObject(d)).ToArray());
         }
+
+        // The stand-in holds nothing that needs releasing.
+        public void Dispose() { }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         readonly ManagementObject[] objects_;
 
         internal ManagementObjectCollection(ManagementObject[] objects) { objects_ = objects; }
 
         public IEnumerator GetEnumerator() { return objects_.GetEnumerator(); }
+
+        public void Dispose() { }
     }
 
     public class ManagementObject
