@@ -62,11 +62,11 @@ namespace DiskFerretCore
                 {
                     Config cfg = App.cfg;
                     XmlElement root = cfg.doc.DocumentElement;
-                    XmlNode firstMonitor = root.SelectSingleNode("//DriveMonitors/Interval");
+                    XmlNode intervalNode = root.SelectSingleNode("//DriveMonitors/Interval");
 
-                    if (firstMonitor != null)
+                    if (intervalNode != null)
                     {
-                        interval = Convert.ToInt32(firstMonitor.InnerText);
+                        interval = Convert.ToInt32(intervalNode.InnerText);
                     }
 
                     XmlNode nodeMonitors = root.SelectSingleNode("//DriveMonitors");
@@ -86,7 +86,7 @@ namespace DiskFerretCore
 
                             // The remote machine is only contacted when at least one of its drives
                             // is due.
-                            if (isTimeToMonotorHost(hostToMonitor))
+                            if (isTimeToMonitorHost(hostToMonitor))
                             {
                                 string hostName = hostToMonitor["Name"].InnerText;
                                 string domain = hostToMonitor["Domain"].InnerText;
@@ -126,7 +126,7 @@ namespace DiskFerretCore
                                         if (fRun_ == false)
                                             break;
 
-                                        if (isTimeToMonotorDisk(diskNode))
+                                        if (isTimeToMonitorDisk(diskNode))
                                         {
                                             Log.Debug("Monitoring " + diskNode["Name"].InnerText);
                                             int alert = Convert.ToInt32(diskNode["Threshold"].InnerText);
@@ -286,7 +286,7 @@ namespace DiskFerretCore
         /// <summary>
         /// Returns true as soon as any one drive on the host is due.
         /// </summary>
-        bool isTimeToMonotorHost(XmlNode nodeHost)
+        bool isTimeToMonitorHost(XmlNode nodeHost)
         {
             XmlNodeList nodeListDisks = nodeHost.SelectNodes("Drive");
             foreach (XmlNode nodeDisk in nodeListDisks)
@@ -294,7 +294,7 @@ namespace DiskFerretCore
                 if (fRun_ == false)
                     break;
 
-                if (isTimeToMonotorDisk(nodeDisk) == true)
+                if (isTimeToMonitorDisk(nodeDisk) == true)
                     return true;
             }
             return false;
@@ -303,12 +303,12 @@ namespace DiskFerretCore
         /// <summary>
         /// A drive that has never been checked is due straight away.
         /// </summary>
-        bool isTimeToMonotorDisk(XmlNode nodeDisk)
+        bool isTimeToMonitorDisk(XmlNode nodeDisk)
         {
-            int alert = Convert.ToInt32(nodeDisk["ThresholdType"].InnerText);
+            int alertType = Convert.ToInt32(nodeDisk["ThresholdType"].InnerText);
             
-            // A value of 3 is TYPE_NONE, and such a drive is never due.
-            if (alert != 3)
+            // A TYPE_NONE drive is never due.
+            if (alertType != TYPE_NONE)
             {
                 long now = DateUtils.ToJavaTime(DateTime.Now);
                 XmlNode lastMonitored = nodeDisk["LastMonitored"];
