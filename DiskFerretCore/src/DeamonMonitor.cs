@@ -133,7 +133,7 @@ namespace DiskFerretCore
                                             int alertType = Convert.ToInt32(diskNode["ThresholdType"].InnerText);
                                             int alertInterval = Convert.ToInt32(diskNode["AlertUnits"].InnerText);
                                             int alertIntervalType = Convert.ToInt32(diskNode["AlertUnitType"].InnerText);
-                                            bool scanOnAlert = (Convert.ToInt32(diskNode["ScanOnAlert"].InnerText) == 1 ? true : false);
+                                            bool scanOnAlert = Convert.ToInt32(diskNode["ScanOnAlert"].InnerText) == 1;
                                             string scanPath = diskNode["ScanFilePath"].InnerText;
                                             string sDiskletter = diskNode["Name"].InnerText;
                                             string toEmail = diskNode["Email"].InnerText;
@@ -161,8 +161,8 @@ namespace DiskFerretCore
                                                 // matches WMI's "C:".
                                                 if (sDiskletter.ToLower().CompareTo(name.ToLower()) == 0)
                                                 {
-                                                    decimal size = (decimal)Convert.ToInt64(disk["Size"]);
-                                                    decimal freeSpace = (decimal)Convert.ToInt64(disk["FreeSpace"]);
+                                                    decimal size = Convert.ToInt64(disk["Size"]);
+                                                    decimal freeSpace = Convert.ToInt64(disk["FreeSpace"]);
 
                                                     string emailSubject = String.Format("Drive {0} on {1} is low on disk space!", name, hostName);
 
@@ -294,7 +294,7 @@ namespace DiskFerretCore
                 if (fRun_ == false)
                     break;
 
-                if (isTimeToMonitorDisk(nodeDisk) == true)
+                if (isTimeToMonitorDisk(nodeDisk))
                     return true;
             }
             return false;
