@@ -258,7 +258,7 @@ namespace DiskFerretCore
                                         }
                                     }
                                 }
-                                catch (System.Exception ex)
+                                catch (Exception ex)
                                 {
                                     Log.Exception(ex);
                                 }
@@ -266,7 +266,7 @@ namespace DiskFerretCore
                         }
                     }
                 }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
                     Log.Exception(ex);
                 }

@@ -7,7 +7,7 @@ namespace DiskFerretCore
     /// The field order and sequential layout must match the native Win32 structure. CharSet.Auto
     /// chooses the Unicode layout on NT-based Windows.
     /// </summary>
-    [StructLayout(LayoutKind.Sequential, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
     public struct WIN32_FIND_DATA
     {
         public uint dwFileAttributes;

@@ -18,7 +18,7 @@ namespace DiskFerretService
             //set the privileges
             serviceProcessInstaller.Account = ServiceAccount.LocalSystem;
             serviceInstaller.DisplayName = Program.InstallServiceName;
-            serviceInstaller.StartType = System.ServiceProcess.ServiceStartMode.Manual;
+            serviceInstaller.StartType = ServiceStartMode.Manual;
 
             //must be the same as what was set in Program's constructor
             serviceInstaller.ServiceName = Program.InstallServiceName;
