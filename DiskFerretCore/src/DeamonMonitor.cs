@@ -95,8 +95,7 @@ namespace DiskFerretCore
                                 // An empty Pwd is left empty.
                                 if (pwd.Length > 0)
                                 {
-                                    TripleDES mcrypt = new TripleDES();
-                                    pwd = mcrypt.Decrypt(pwd);
+                                    pwd = new TripleDES().Decrypt(pwd);
                                 }
                                 XmlNodeList listDisks = hostToMonitor.SelectNodes("Drive");
                                 ConnectionOptions options = new ConnectionOptions();
